@@ -30,7 +30,7 @@ namespace Weltenex.Saas.BackgroundJobs.Hangfire
         {
             // The cron expression is read in server local time, so schedules shift with the host's
             // zone and daylight saving. Reusing an id overwrites that schedule.
-            await Task.Run(() => RecurringJob.AddOrUpdate(recurringJobId, () => this.EnqueueAsync(args, priority), cronExpression, new RecurringJobOptions() {  TimeZone = System.TimeZoneInfo.Local }));
+            await Task.Run(() => RecurringJob.AddOrUpdate(recurringJobId, () => this.EnqueueAsync(args, priority), cronExpression, new RecurringJobOptions() { TimeZone = TimeZoneInfo.Local }));
         }
 
         public virtual async Task RemoveRecurringEnqueueAsync(string recurringJobId)
